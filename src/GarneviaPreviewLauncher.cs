@@ -33,9 +33,8 @@ public static class GarneviaPreviewLauncher
             return root;
         }
         SafePath(pointer);
-        var info = new FileInfo(pointer);
         // The file size is checked before reading, so a large pointer is never loaded.
-        if (info.Length > 64)
+        if (new FileInfo(pointer).Length > 64)
         {
             throw new IOException("Invalid payload pointer");
         }
