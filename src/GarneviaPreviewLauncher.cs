@@ -63,16 +63,16 @@ public static class GarneviaPreviewLauncher
             {
                 return 2;
             }
-            string baseDir = ResolvePayload(AppDomain.CurrentDomain.BaseDirectory);
-            string node = Path.Combine(baseDir, "node.exe");
-            string bootstrap = Path.Combine(baseDir, "scripts", "run-unsigned-preview.mjs");
-            if (!File.Exists(node) || !File.Exists(bootstrap) || !File.Exists(Path.Combine(baseDir, "garnevia-preview.json")))
+            string payload = ResolvePayload(AppDomain.CurrentDomain.BaseDirectory);
+            string node = Path.Combine(payload, "node.exe");
+            string bootstrap = Path.Combine(payload, "scripts", "run-unsigned-preview.mjs");
+            if (!File.Exists(node) || !File.Exists(bootstrap) || !File.Exists(Path.Combine(payload, "garnevia-preview.json")))
             {
                 throw new IOException();
             }
             ProcessStartInfo info = new ProcessStartInfo();
             info.FileName = node;
-            info.WorkingDirectory = baseDir;
+            info.WorkingDirectory = payload;
             info.UseShellExecute = false;
             info.CreateNoWindow = true;
             info.Arguments = "\"" + bootstrap + "\"" + (args.Length == 1 ? " " + args[0] : "");
